@@ -23,7 +23,7 @@ internal sealed class Manage2CancelOperations
             return PanelActionResult.AlreadyDone();
         }
 
-        var inspected = await api.FindByIdAsync(licenceId, includeExpired: false, ct);
+        var inspected = await api.FindByIdAsync(licenceId, expired: false, ct);
         IReadOnlyList<Domain.Manage2Licence>? candidates = inspected.Value;
         if (candidates is null)
         {
@@ -52,7 +52,7 @@ internal sealed class Manage2CancelOperations
 
     private async Task<PanelActionResult> SettleAsync(IManage2Api api, string licenceId, CancellationToken ct)
     {
-        var confirmed = await api.FindByIdAsync(licenceId, includeExpired: false, ct);
+        var confirmed = await api.FindByIdAsync(licenceId, expired: false, ct);
         // Only a successful recheck with no active match counts as done. A failed lookup or a
         // licence still listed is reported as ambiguous.
         if (confirmed.Value is { Count: 0 })
