@@ -30,7 +30,7 @@ public sealed class JobTests : IDisposable
 
     public void Dispose() => _manage2.Dispose();
 
-    private static LicenceBinding Ip(string text) => LicenceBinding.TryParse(text, out var binding) ? binding : throw new ArgumentException(text);
+    internal static LicenceBinding Ip(string text) => LicenceBinding.TryParse(text, out var binding) ? binding : throw new ArgumentException(text);
 
     private Task<ValueResult<LicenceDetails, PanelRefusalReason>> IssueAsync(string ip, string product = "1001", string reference = "svc-1") =>
         _plugin.IssueLicenceAsync(new(Server, Ip(ip), product, reference), default);

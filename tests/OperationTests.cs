@@ -30,7 +30,7 @@ public class OperationTests
         public Task<Manage2Result> TransferLicenceAsync(string oldIp, string newIp, string packageId, CancellationToken ct) => Task.FromResult(Manage2Result.Accept());
     }
 
-    private static readonly LicenceBinding Address = LicenceBinding.TryParse("203.0.113.5", out var binding) ? binding : null!;
+    private static readonly LicenceBinding Address = JobTests.Ip("203.0.113.5");
     private static readonly Manage2Licence Held = new("7001", "203.0.113.5", "1001", false, "svc-1", null);
     private static readonly Manage2Result<IReadOnlyList<Manage2Licence>> None = Manage2Result<IReadOnlyList<Manage2Licence>>.Accept([]);
     private static readonly Manage2Result<IReadOnlyList<Manage2Licence>> Unread = Manage2Result<IReadOnlyList<Manage2Licence>>.Fail(Manage2Failure.Rejected);
@@ -81,10 +81,9 @@ public class OperationTests
         api.ById.Enqueue(Listed(Held));
         api.ByIp.Enqueue(None);
         api.ByIp.Enqueue(None);
-        var target = LicenceBinding.TryParse("203.0.113.6", out var binding) ? binding : null!;
 
         var moved = await new Manage2IssueOperations(NullLogger.Instance).RebindAsync(
-            api, new LicenceRebindContext(JobTests.Server, new PanelService("7001"), target, "1001", "svc-1"), default);
+            api, new LicenceRebindContext(JobTests.Server, new PanelService("7001"), JobTests.Ip("203.0.113.6"), "1001", "svc-1"), default);
 
         Assert.Equal(PanelRefusalReason.Unexpected, moved.Reason);
     }

@@ -32,12 +32,12 @@ public class ProviderWithoutManage2Tests
     public async Task AServerThatFormsNoEndpointGetsEachFallbackWithNothingSent()
     {
         var server = new PanelServerConnection { Hostname = "manage2.cpanel.net", UseSsl = false, Username = "u", Password = "p" };
-        LicenceBinding.TryParse("203.0.113.10", out var binding);
+        var binding = JobTests.Ip("203.0.113.10");
 
         Assert.Equal(PanelRefusalReason.ApiError, (await Plugin.ListLicenceProductsAsync(new(server), default)).Reason);
-        Assert.Equal(PanelRefusalReason.ApiError, (await Plugin.IssueLicenceAsync(new(server, binding!, "1001", "svc-1"), default)).Reason);
+        Assert.Equal(PanelRefusalReason.ApiError, (await Plugin.IssueLicenceAsync(new(server, binding, "1001", "svc-1"), default)).Reason);
         Assert.Equal(PanelRefusalReason.ApiError, (await Plugin.GetLicenceAsync(new(server, Service), default)).Reason);
-        Assert.Equal(PanelRefusalReason.ApiError, (await Plugin.RebindLicenceAsync(new(server, Service, binding!, "1001", "svc-1"), default)).Reason);
+        Assert.Equal(PanelRefusalReason.ApiError, (await Plugin.RebindLicenceAsync(new(server, Service, binding, "1001", "svc-1"), default)).Reason);
         Assert.Equal(PanelRefusalReason.ApiError, (await Plugin.CancelLicenceAsync(new(server, Service), default)).Reason);
         Assert.Equal(PanelConnectionOutcome.PanelError, (await Plugin.TestLicenceConnectionAsync(new(server), default)).Failure);
     }
