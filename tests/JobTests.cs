@@ -6,6 +6,8 @@ using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging.Abstractions;
 using Renrelia.Hostpanel.Plugins.CpanelLicense.Application;
+using Renrelia.Hostpanel.Plugins.CpanelLicense.Infrastructure;
+using Renrelia.Hostpanel.Plugins.CpanelLicense.Infrastructure.Configuration;
 
 namespace Renrelia.Hostpanel.Plugins.CpanelLicense.Tests;
 
@@ -58,6 +60,14 @@ public sealed class JobTests : IDisposable
         Assert.Equal(PanelRefusalReason.Unresolved, (await IssueAsync("203.0.113.5", reference: "svc-2")).Reason);
         Assert.Equal(PanelRefusalReason.UnsupportedAddressKind, (await IssueAsync("2001:db8::5")).Reason);
         Assert.Equal(PanelRefusalReason.ProductUnavailable, (await IssueAsync("203.0.113.9", product: "1003")).Reason);
+    }
+
+    [Fact]
+    public async Task AnOrderWithoutNotesIsAdded()
+    {
+        var client = new Manage2ApiClient(_manage2.CreateClient(), Manage2Endpoint.TryCreate(Server)!, TimeProvider.System, NullLogger.Instance, Manage2Limits.Default);
+
+        Assert.NotNull((await client.AddLicenceAsync("203.0.113.8", "1001", null, default)).Value);
     }
 
     [Fact]

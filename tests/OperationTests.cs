@@ -92,7 +92,7 @@ public class OperationTests
     {
         { Manage2Failure.Rejected, None, PanelOutcome.AlreadyDone, null },
         { Manage2Failure.Rejected, Listed(Held), PanelOutcome.Refused, PanelRefusalReason.AmbiguousOutcome },
-        { Manage2Failure.AccessDenied, null, PanelOutcome.Refused, PanelRefusalReason.ApiError },
+        { Manage2Failure.AccessDenied, null, PanelOutcome.Refused, PanelRefusalReason.AuthenticationFailed },
     };
 
     [Theory]

@@ -46,7 +46,7 @@ internal sealed class Manage2CancelOperations
         // AccessDenied is refused at once. Any other failure might still have expired the licence,
         // so its state is rechecked before answering.
         return expired.Failure == Manage2Failure.AccessDenied
-            ? PanelActionResult.Refused(PanelRefusalReason.ApiError)
+            ? PanelActionResult.Refused(PanelRefusalReason.AuthenticationFailed)
             : await SettleAsync(api, licenceId, ct);
     }
 

@@ -116,7 +116,7 @@ internal sealed class Manage2ApiClient : IManage2Api
         {
             Pair("ip", ip),
             Pair("packageid", packageId),
-            Pair("external_notes", notes!),
+            Pair("external_notes", notes ?? string.Empty),
             Pair("force", "0"),
             Pair("dryrun", "0"),
         };
