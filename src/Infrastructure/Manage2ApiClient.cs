@@ -212,8 +212,8 @@ internal sealed class Manage2ApiClient : IManage2Api
     /// Only failed sends reach here. If the result has no failure set, it is still reported as
     /// Rejected and never as success.
     /// </summary>
-    private static Manage2Failure FailureOf<T>(Manage2Result<T> reply)
-        where T : class => reply.Failure ?? Manage2Failure.Rejected;
+    private static Manage2Failure FailureOf<T>(Manage2Result<T> sent)
+        where T : class => sent.Failure ?? Manage2Failure.Rejected;
 
     private Manage2Result<T> Rejected<T>(Manage2Call call)
         where T : class

@@ -184,16 +184,16 @@ internal sealed class Manage2Sender(
         // output=json is appended after the caller's parameters on every call; a caller's own
         // "output" would also be sent.
         var arguments = call.Parameters.Append(new System.Collections.Generic.KeyValuePair<string, string>(OutputArgument, JsonOutput)).ToList();
-        var method = call.Method == HttpMethod.Get;
+        var isGet = call.Method == HttpMethod.Get;
         // GET carries the arguments in the query; every other method gets an empty query and a
         // form body.
-        var query = method ? arguments : [];
+        var query = isGet ? arguments : [];
 
         var message = new HttpRequestMessage(call.Method, _endpoint.Resolve(call.Path, query));
         // Set on each message rather than on the shared HttpClient.
         message.Headers.Authorization = _endpoint.Authorization();
         message.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue(JsonMediaType));
-        if (!method)
+        if (!isGet)
             message.Content = new StringContent(
                 Manage2Endpoint.Encode(arguments), Encoding.UTF8, FormMediaType);
         return message;

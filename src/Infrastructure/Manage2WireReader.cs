@@ -85,10 +85,10 @@ internal static class Manage2WireReader
                 ? type : null;
 
             // A missing or non-1 "valid" reads as false.
-            var claim = item.TryGetProperty("valid", out var valid) && IsOne(valid);
+            var isValid = item.TryGetProperty("valid", out var valid) && IsOne(valid);
 
             packages.Add(new Manage2Package(
-                id, Text(item, "name") ?? id, productType, claim));
+                id, Text(item, "name") ?? id, productType, isValid));
         }
         return packages;
     }
@@ -107,12 +107,12 @@ internal static class Manage2WireReader
 
     private static Manage2Licence ReadLicence(string operation, JsonElement item)
     {
-        var keyId = Text(item, LicenceIdMember);
+        var licenceId = Text(item, LicenceIdMember);
         var ip = Text(item, "ip");
         // "packageid" wins when both members are present.
         var package = Text(item, "packageid") ?? Text(item, PackageMember);
 
-        if (keyId is null || ip is null || package is null)
+        if (licenceId is null || ip is null || package is null)
             throw new Manage2ApiException(
                 Manage2FailureKind.Unexpected, operation, "a licence in the answer is incomplete");
 
@@ -120,7 +120,7 @@ internal static class Manage2WireReader
         // A missing value or 0 means the licence has not expired.
         var expired = expires is not null && !string.Equals(expires, Zero, StringComparison.Ordinal);
 
-        return new Manage2Licence(keyId, ip, package, expired, Text(item, "external_notes"), TermEnd(item));
+        return new Manage2Licence(licenceId, ip, package, expired, Text(item, "external_notes"), TermEnd(item));
     }
 
     /// <summary>

@@ -24,8 +24,8 @@ public sealed class Manage2Endpoint
     private const string ArgumentSeparator = "&";
     private const string ValueSeparator = "=";
     private const string Host = "manage2.cpanel.net";
-    private const int Port443 = 443;
-    private static readonly Uri ApiAddress = new UriBuilder(Uri.UriSchemeHttps, Host, Port443).Uri;
+    private const int Port = 443;
+    private static readonly Uri ApiAddress = new UriBuilder(Uri.UriSchemeHttps, Host, Port).Uri;
     private readonly string _credential;
     private Manage2Endpoint(string credential, string? groupId)
     {
@@ -95,7 +95,7 @@ public sealed class Manage2Endpoint
     {
         // The address is a constant, not configuration. A server whose Hostname says
         // otherwise was pointed somewhere else.
-        return string.Equals(server.Hostname, Host, StringComparison.OrdinalIgnoreCase) && (!server.Port.HasValue || server.Port == Port443);
+        return string.Equals(server.Hostname, Host, StringComparison.OrdinalIgnoreCase) && (!server.Port.HasValue || server.Port == Port);
     }
 
 }
