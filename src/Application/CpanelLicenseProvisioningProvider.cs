@@ -3,6 +3,7 @@ using Hostpanel.Sdk.Plugins.Enums;
 using Hostpanel.Sdk.Plugins.Licences;
 using Hostpanel.Sdk.Plugins.Provisioning;
 using Hostpanel.Sdk.Plugins.Results;
+using Renrelia.Hostpanel.Plugins.CpanelLicense.Application.Interfaces;
 using Renrelia.Hostpanel.Plugins.CpanelLicense.Infrastructure;
 using Renrelia.Hostpanel.Plugins.CpanelLicense.Infrastructure.Configuration;
 using Microsoft.Extensions.Configuration;
@@ -85,7 +86,7 @@ public sealed class CpanelLicenseProvisioningProvider : ProvisioningProviderBase
     private Task<TResult> OnAccountAsync<TResult>(
         PanelServerConnection server,
         TResult unusable,
-        Func<Renrelia.Hostpanel.Plugins.CpanelLicense.Application.Interfaces.IManage2Api, Manage2Endpoint, Task<TResult>> run)
+        Func<IManage2Api, Manage2Endpoint, Task<TResult>> run)
     {
         Manage2Endpoint? endpoint = Manage2Endpoint.TryCreate(server);
         // A new client is built per call from a fresh transport client. When the server settings

@@ -24,7 +24,7 @@ internal sealed class Manage2CancelOperations
         }
 
         var inspected = await api.FindByIdAsync(licenceId, expired: false, ct);
-        IReadOnlyList<Domain.Manage2Licence>? candidates = inspected.Value;
+        var candidates = inspected.Value;
         if (candidates is null)
         {
             return PanelActionResult.Refused(Manage2LicenceMapper.ReasonOf(inspected.Failure));

@@ -32,7 +32,7 @@ public static class Manage2Notes
         // Only printable ASCII from space to tilde passes unchanged; any other character forces
         // the digest, even in a short reference.
         var fits = reference.Length <= MaxLength
-                   && reference.All(character => character is >= (char)32 and <= (char)126);
+                   && reference.All(character => character is >= ' ' and <= '~');
 
         // SHA-256 gives 32 bytes, so the digest is always 64 hex characters, exactly MaxLength.
         return fits

@@ -183,7 +183,7 @@ internal sealed class Manage2Sender(
     {
         // output=json is appended after the caller's parameters on every call; a caller's own
         // "output" would also be sent.
-        var arguments = call.Parameters.Append(new System.Collections.Generic.KeyValuePair<string, string>(OutputArgument, JsonOutput)).ToList();
+        var arguments = call.Parameters.Append(new KeyValuePair<string, string>(OutputArgument, JsonOutput)).ToList();
         var isGet = call.Method == HttpMethod.Get;
         // GET carries the arguments in the query; every other method gets an empty query and a
         // form body.

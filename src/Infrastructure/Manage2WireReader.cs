@@ -130,7 +130,7 @@ internal static class Manage2WireReader
     private static DateTimeOffset? TermEnd(JsonElement item)
     {
         // For example "1700000000" gives a date, while "0", "-5" and 253402300800 give null.
-        var isValid = long.TryParse(Text(item, "termexpires_unixtime"), System.Globalization.NumberStyles.None, CultureInfo.InvariantCulture, out var seconds) && seconds > 0 && seconds <= MaxUnixSeconds;
+        var isValid = long.TryParse(Text(item, "termexpires_unixtime"), NumberStyles.None, CultureInfo.InvariantCulture, out var seconds) && seconds > 0 && seconds <= MaxUnixSeconds;
         return !isValid ? null : DateTimeOffset.FromUnixTimeSeconds(seconds);
     }
 
