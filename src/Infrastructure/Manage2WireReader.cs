@@ -110,9 +110,9 @@ internal static class Manage2WireReader
         var licenceId = Text(item, LicenceIdMember);
         var ip = Text(item, "ip");
         // "packageid" wins when both members are present.
-        var package = Text(item, "packageid") ?? Text(item, PackageMember);
+        var packageId = Text(item, "packageid") ?? Text(item, PackageMember);
 
-        if (licenceId is null || ip is null || package is null)
+        if (licenceId is null || ip is null || packageId is null)
             throw new Manage2ApiException(
                 Manage2FailureKind.Unexpected, operation, "a licence in the answer is incomplete");
 
@@ -120,7 +120,7 @@ internal static class Manage2WireReader
         // A missing value or 0 means the licence has not expired.
         var expired = expires is not null && !string.Equals(expires, Zero, StringComparison.Ordinal);
 
-        return new Manage2Licence(licenceId, ip, package, expired, Text(item, "external_notes"), TermEnd(item));
+        return new Manage2Licence(licenceId, ip, packageId, expired, Text(item, "external_notes"), TermEnd(item));
     }
 
     /// <summary>
